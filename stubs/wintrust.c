@@ -1,6 +1,7 @@
 /* Stand-in for Windows' wintrust.dll, built as libwintrust.so for Runtime.cs's [DllImport("wintrust.dll")].
    WinVerifyTrust hands the Authenticode check of the file (signature and chain) on to osslsigncode, trusting the
    roots in the file that LOGHARVEST_TRUST_ROOTS names (default: the system's CA bundle). */
+#include <fcntl.h>
 #include <iconv.h>
 #include <spawn.h>
 #include <stdint.h>
@@ -44,7 +45,7 @@ int32_t WinVerifyTrust(void *hwnd, const void *action, WINTRUST_DATA *data)
     char *argv[] = { "osslsigncode", "verify", "-CAfile", (char *)(roots ? roots : "/etc/ssl/certs/ca-certificates.crt"), "-in", path, NULL };
     posix_spawn_file_actions_t quiet;
     posix_spawn_file_actions_init(&quiet);
-    posix_spawn_file_actions_addopen(&quiet, 1, "/dev/null", 1 /* O_WRONLY */, 0);
+    posix_spawn_file_actions_addopen(&quiet, 1, "/dev/null", O_WRONLY, 0);
     posix_spawn_file_actions_adddup2(&quiet, 1, 2);
     pid_t pid;
     int status = -1;
