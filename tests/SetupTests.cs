@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -76,7 +75,7 @@ namespace LogHarvest.Setup.Tests
             var server = new HttpListener();
             server.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
             server.Start();
-            var serving = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 var context = await server.GetContextAsync();
                 if (installer == null || context.Request.Url.AbsolutePath != "/6.0/windowsdesktop-runtime-win-x64.exe") context.Response.StatusCode = 404;
@@ -93,7 +92,7 @@ namespace LogHarvest.Setup.Tests
             finally
             {
                 Console.SetOut(console);
-                await serving;
+                // Closing without waiting for a request, so a run that never downloads fails instead of hanging.
                 server.Close();
             }
         }
